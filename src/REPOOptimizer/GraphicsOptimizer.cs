@@ -876,7 +876,7 @@ namespace REPOOptimizer
             _disabledEffectNames = ParseNameSet(raw);
         }
 
-        private static HashSet<string> ParseNameSet(string value)
+        internal static HashSet<string> ParseNameSet(string value)
         {
             HashSet<string> set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (string.IsNullOrEmpty(value))
