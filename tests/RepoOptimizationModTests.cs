@@ -84,6 +84,19 @@ public class RepoOptimizationModTests : HostTest
     }
 
     [Fact]
+    public void SceneWithoutLights_IsCachedOnce()
+    {
+        MainCamera();
+        AddParticles(new Vector3(0f, 0f, 5f));
+        Load<Plugin>();
+
+        StepUntilCached();
+        EngineHost.Step(3);
+
+        Assert.Single(Log.Split('\n'), line => line.Contains("[Optimizer] Cached:"));
+    }
+
+    [Fact]
     public void LightSlice_RemovesShadowsOnlyFromSmallPointLightsOffTheUiLayer()
     {
         MainCamera();
@@ -123,9 +136,13 @@ public class RepoOptimizationModTests : HostTest
         ParticleSystem near = AddParticles(new Vector3(0f, 0f, 39.9f));
         ParticleSystem edge = AddParticles(new Vector3(40f, 0f, 0f));
         ParticleSystem far = AddParticles(new Vector3(0f, 0f, 40.1f));
+        ParticleSystem off = AddParticles(new Vector3(0f, 0f, 1f));
+        ParticleSystem.EmissionModule emission = off.emission;
+        emission.enabled = false;
         Load<Plugin>();
 
         StepUntilCached();
+        Assert.False(off.emission.enabled);
         Assert.True(near.emission.enabled);
         Assert.True(edge.emission.enabled);
         Assert.False(far.emission.enabled);

@@ -18,6 +18,7 @@ namespace RepoOptimizationMod
         private List<Light> _allLights = new List<Light>();
         private List<SkinnedMeshRenderer> _allSkins = new List<SkinnedMeshRenderer>();
         private List<ParticleSystem> _allParticles = new List<ParticleSystem>();
+        private HashSet<ParticleSystem> _stoppedParticles = new HashSet<ParticleSystem>(); // Частицы, выключенные нами
         
         // --- ИНДЕКСЫ ТЕКУЩИХ ОБЪЕКТОВ ДЛЯ ОБРАБОТКИ ПО ЧАСТЯМ ---
         private int _lightIndex = 0;
@@ -25,6 +26,7 @@ namespace RepoOptimizationMod
         
         // --- ТАЙМЕРЫ ---
         private float _cacheTimer = 0f;
+        private bool _isCached = false;
 
         void Awake()
         {
@@ -52,9 +54,11 @@ namespace RepoOptimizationMod
             _allLights.Clear();
             _allSkins.Clear();
             _allParticles.Clear();
+            _stoppedParticles.RemoveWhere(ps => ps == null);
             _lightIndex = 0;
             _partIndex = 0;
             _cacheTimer = 0f;
+            _isCached = false;
         }
 
         void ApplyGlobalSettings()
@@ -100,8 +104,9 @@ namespace RepoOptimizationMod
             _cacheTimer += Time.deltaTime;
             if (_cacheTimer < 10f) return;
 
-            if (_allLights.Count == 0) // Кэшируем только при первом запуске
+            if (!_isCached) // Кэшируем только при первом запуске
             {
+                _isCached = true;
                 _allLights.AddRange(FindObjectsByType<Light>(FindObjectsSortMode.None));
                 _allParticles.AddRange(FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None));
                 // Кэшируем Скины (оптимизируем анимацию)
@@ -179,14 +184,18 @@ namespace RepoOptimizationMod
                 if (dist > 40f * 40f)
                 {
                     var emission = ps.emission;
-                    if (emission.enabled) emission.enabled = false;
+                    if (emission.enabled)
+                    {
+                        emission.enabled = false;
+                        _stoppedParticles.Add(ps);
+                    }
                     continue; // Мы выключили, дальше нет смысла тратить время
                 }
                 else
                 {
-                    // Если близко - включаем (если вдруг выключили ранее)
+                    // Если близко - включаем (если мы выключили ранее)
                     var emission = ps.emission;
-                    if (!emission.enabled) emission.enabled = true;
+                    if (_stoppedParticles.Remove(ps)) emission.enabled = true;
                 }
             }
             
