@@ -1,16 +1,10 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
-using REPOOptimizer;
 
 namespace REPOOptimizer
 {
@@ -88,41 +82,41 @@ namespace REPOOptimizer
 
 		public OptimizerConfig(ConfigFile config)
 		{
-			this.Enabled = config.Bind<bool>("General", "Enabled", true, new ConfigDescription("EN: Enable aggressive optimization at startup. / RU: Включать агрессивную оптимизацию при запуске.", null, Array.Empty<object>()));
-			this.ToggleHotkey = config.Bind<KeyboardShortcut>("General", "ToggleHotkey", new KeyboardShortcut(UnityEngine.KeyCode.F8, Array.Empty<UnityEngine.KeyCode>()), new ConfigDescription("EN: Hotkey to toggle aggressive mode in game. / RU: Горячая клавиша переключения агрессивного режима.", null, Array.Empty<object>()));
-			this.ScanIntervalSeconds = config.Bind<float>("General", "ScanIntervalSeconds", 2f, new ConfigDescription("EN: How often to look for newly spawned lights/particles. / RU: Интервал поиска новых источников света и частиц (сек).", new AcceptableValueRange<float>(0.5f, 10f), Array.Empty<object>()));
-			this.VerboseLogging = config.Bind<bool>("General", "VerboseLogging", false, new ConfigDescription("EN: Log every scan and per-object details. / RU: Подробный лог каждого сканирования.", null, Array.Empty<object>()));
-			this.ReapplyQualitySettings = config.Bind<bool>("General", "ReapplyQualitySettings", true, new ConfigDescription("EN: Re-assert QualitySettings every few seconds, because the in-game graphics menu overwrites them. / RU: Повторно применять QualitySettings каждые несколько секунд, так как меню графики игры их перезаписывает.", null, Array.Empty<object>()));
+			this.Enabled = config.Bind<bool>("General", "Enabled", true, new ConfigDescription("EN: Enable aggressive optimization at startup. / RU: Включать агрессивную оптимизацию при запуске."));
+			this.ToggleHotkey = config.Bind<KeyboardShortcut>("General", "ToggleHotkey", new KeyboardShortcut(KeyCode.F8), new ConfigDescription("EN: Hotkey to toggle aggressive mode in game. / RU: Горячая клавиша переключения агрессивного режима."));
+			this.ScanIntervalSeconds = config.Bind<float>("General", "ScanIntervalSeconds", 2f, new ConfigDescription("EN: How often to look for newly spawned lights/particles. / RU: Интервал поиска новых источников света и частиц (сек).", new AcceptableValueRange<float>(0.5f, 10f)));
+			this.VerboseLogging = config.Bind<bool>("General", "VerboseLogging", false, new ConfigDescription("EN: Log every scan and per-object details. / RU: Подробный лог каждого сканирования."));
+			this.ReapplyQualitySettings = config.Bind<bool>("General", "ReapplyQualitySettings", true, new ConfigDescription("EN: Re-assert QualitySettings every few seconds, because the in-game graphics menu overwrites them. / RU: Повторно применять QualitySettings каждые несколько секунд, так как меню графики игры их перезаписывает."));
 			// Allowed range is 2–120 s. ReapplyQualityLoop enforces the same 2 s floor.
-			this.ReapplyIntervalSeconds = config.Bind<float>("General", "ReapplyIntervalSeconds", 15f, new ConfigDescription("EN: How often to re-assert quality settings (seconds). / RU: Интервал автоматического переприменения настроек качества (сек).", new AcceptableValueRange<float>(2f, 120f), Array.Empty<object>()));
-			this.EnableRenderScale = config.Bind<bool>("Rendering", "EnableRenderScale", true, new ConfigDescription("EN: Apply URP render scale. / RU: Применять URP render scale.", null, Array.Empty<object>()));
-			this.RenderScale = config.Bind<float>("Rendering", "RenderScale", 0.75f, new ConfigDescription("EN: URP render scale (0.5-1.0). Lower = faster, blurrier 3D. / RU: Масштаб рендера URP (0.5-1.0). Ниже = быстрее, но размытее 3D.", new AcceptableValueRange<float>(0.5f, 1f), Array.Empty<object>()));
-			this.EnableTextureMipLimit = config.Bind<bool>("Rendering", "EnableTextureMipLimit", true, new ConfigDescription("EN: Reduce texture resolution via global mipmap limit. / RU: Снижать разрешение текстур через глобальный mipmap limit.", null, Array.Empty<object>()));
-			this.TextureMipLimit = config.Bind<int>("Rendering", "TextureMipLimit", 1, new ConfigDescription("EN: Texture mip limit: 0 = full, 1 = half, 2 = quarter, 3 = eighth. / RU: Лимит мип-уровней текстур: 0 = полное, 1 = половина, 2 = четверть, 3 = восьмая часть.", new AcceptableValueRange<int>(0, 3), Array.Empty<object>()));
-			this.DisableMsaa = config.Bind<bool>("Rendering", "DisableMsaa", true, new ConfigDescription("EN: Disable MSAA in QualitySettings and URP asset. / RU: Отключить MSAA в QualitySettings и URP-ассете.", null, Array.Empty<object>()));
-			this.DisableAnisotropicFiltering = config.Bind<bool>("Rendering", "DisableAnisotropicFiltering", true, new ConfigDescription("EN: Disable anisotropic filtering. / RU: Отключить анизотропную фильтрацию.", null, Array.Empty<object>()));
-			this.DisableSoftParticles = config.Bind<bool>("Rendering", "DisableSoftParticles", true, new ConfigDescription("EN: Disable soft particles. / RU: Отключить мягкие частицы.", null, Array.Empty<object>()));
-			this.EnableLodControl = config.Bind<bool>("Rendering", "EnableLodControl", true, new ConfigDescription("EN: Apply LOD bias / maximum LOD level. / RU: Применять LOD bias и максимальный LOD-уровень.", null, Array.Empty<object>()));
-			this.LodBias = config.Bind<float>("Rendering", "LodBias", 0.55f, new ConfigDescription("EN: LOD bias. Lower = lower-detail LODs sooner. / RU: LOD bias. Ниже = раньше включаются низкодетальные LOD.", new AcceptableValueRange<float>(0.1f, 2f), Array.Empty<object>()));
-			this.MaximumLodLevel = config.Bind<int>("Rendering", "MaximumLodLevel", 0, new ConfigDescription("EN: Maximum LOD level (0 = all LODs, 1+ = more aggressive). / RU: Максимальный LOD-уровень (0 = все LOD, 1+ = агрессивнее).", new AcceptableValueRange<int>(0, 2), Array.Empty<object>()));
-			this.DisableShadowCascades = config.Bind<bool>("Rendering", "DisableShadowCascades", true, new ConfigDescription("EN: Set shadow cascades to 0 (free once shadows are disabled). / RU: Обнулить каскады теней (бесплатно, когда тени уже отключены).", null, Array.Empty<object>()));
-			this.DisableLodCrossFade = config.Bind<bool>("Rendering", "DisableLodCrossFade", true, new ConfigDescription("EN: Disable LOD cross-fade to remove popping and save CPU. / RU: Отключить LOD cross-fade, чтобы убрать «прыжки» объектов и разгрузить CPU.", null, Array.Empty<object>()));
-			this.DisableCameraHdr = config.Bind<bool>("Rendering", "DisableCameraHdr", false, new ConfigDescription("EN: Disable HDR on scene cameras. Saves fill rate, slightly changes lighting. / RU: Отключить HDR у камер сцены. Экономит fill rate, немного меняет освещение.", null, Array.Empty<object>()));
-			this.EnablePostProcessingCleanup = config.Bind<bool>("Post-Processing", "EnablePostProcessingCleanup", true, new ConfigDescription("EN: Disable only heavy post-processing effects, keep color/exposure. / RU: Отключать только тяжёлые пост-эффекты, сохраняя цвет и экспозицию.", null, Array.Empty<object>()));
-			this.DisabledPostEffects = config.Bind<string>("Post-Processing", "DisabledPostEffects", "Bloom,MotionBlur,ScreenSpaceAmbientOcclusion,DepthOfField,ChromaticAberration,FilmGrain,Vignette,AmbientOcclusion,Grain", new ConfigDescription("EN: Comma-separated effect type names to disable. / RU: Имена типов эффектов через запятую. URP: Bloom, MotionBlur, ScreenSpaceAmbientOcclusion, DepthOfField, ChromaticAberration, FilmGrain, Vignette. PPv2: Bloom, MotionBlur, AmbientOcclusion, DepthOfField, ChromaticAberration, Grain, Vignette.", null, Array.Empty<object>()));
-			this.PatchVolumeOnEnable = config.Bind<bool>("Post-Processing", "PatchVolumeOnEnable", true, new ConfigDescription("EN: Harmony patch Volume.OnEnable/PostProcessVolume.OnEnable so new volumes are cleaned automatically. / RU: Harmony-патч OnEnable новых Volume/PostProcessVolume.", null, Array.Empty<object>()));
-			this.EnableLightOptimization = config.Bind<bool>("Lighting", "EnableLightOptimization", true, new ConfigDescription("EN: Optimize lights and global shadows. / RU: Оптимизировать источники света и глобальные тени.", null, Array.Empty<object>()));
-			this.DisableLightShadows = config.Bind<bool>("Lighting", "DisableLightShadows", true, new ConfigDescription("EN: Disable all real-time shadows. / RU: Отключить все реалтайм-тени.", null, Array.Empty<object>()));
-			this.ShadowDistance = config.Bind<float>("Lighting", "ShadowDistance", 0f, new ConfigDescription("EN: Global shadow distance in meters when shadows are optimized (0 = fully remove). / RU: Дальность теней в метрах при оптимизации освещения (0 = полностью убрать).", new AcceptableValueRange<float>(0f, 200f), Array.Empty<object>()));
-			this.ForceVertexLighting = config.Bind<bool>("Lighting", "ForceVertexLighting", true, new ConfigDescription("EN: Force vertex lighting for non-flashlight lights. / RU: Вершинное освещение для всех источников, кроме фонарика.", null, Array.Empty<object>()));
-			this.PreservePlayerFlashlight = config.Bind<bool>("Lighting", "PreservePlayerFlashlight", true, new ConfigDescription("EN: Keep the player flashlight on Auto/ForcePixel to avoid blocky walls. / RU: Оставлять фонарик игрока на Auto/ForcePixel, чтобы стены не стали «лесенкой».", null, Array.Empty<object>()));
-			this.FlashlightRenderMode = config.Bind<FlashlightRenderModeOption>("Lighting", "FlashlightRenderMode", FlashlightRenderModeOption.Auto, new ConfigDescription("EN: Render mode for detected player flashlight. / RU: Режим рендера для найденного фонарика игрока.", null, Array.Empty<object>()));
-			this.FlashlightNameHints = config.Bind<string>("Lighting", "FlashlightNameHints", "flashlight,torch,lantern,headlamp,player", new ConfigDescription("EN: Comma-separated name fragments used to detect the player flashlight. / RU: Фрагменты имён для поиска фонарика игрока через запятую.", null, Array.Empty<object>()));
-			this.EnableParticleOptimization = config.Bind<bool>("Particles", "EnableParticleOptimization", true, new ConfigDescription("EN: Limit particle counts and disable particle physics. / RU: Ограничивать количество частиц и отключать физику частиц.", null, Array.Empty<object>()));
+			this.ReapplyIntervalSeconds = config.Bind<float>("General", "ReapplyIntervalSeconds", 15f, new ConfigDescription("EN: How often to re-assert quality settings (seconds). / RU: Интервал автоматического переприменения настроек качества (сек).", new AcceptableValueRange<float>(2f, 120f)));
+			this.EnableRenderScale = config.Bind<bool>("Rendering", "EnableRenderScale", true, new ConfigDescription("EN: Apply URP render scale. / RU: Применять URP render scale."));
+			this.RenderScale = config.Bind<float>("Rendering", "RenderScale", 0.75f, new ConfigDescription("EN: URP render scale (0.5-1.0). Lower = faster, blurrier 3D. / RU: Масштаб рендера URP (0.5-1.0). Ниже = быстрее, но размытее 3D.", new AcceptableValueRange<float>(0.5f, 1f)));
+			this.EnableTextureMipLimit = config.Bind<bool>("Rendering", "EnableTextureMipLimit", true, new ConfigDescription("EN: Reduce texture resolution via global mipmap limit. / RU: Снижать разрешение текстур через глобальный mipmap limit."));
+			this.TextureMipLimit = config.Bind<int>("Rendering", "TextureMipLimit", 1, new ConfigDescription("EN: Texture mip limit: 0 = full, 1 = half, 2 = quarter, 3 = eighth. / RU: Лимит мип-уровней текстур: 0 = полное, 1 = половина, 2 = четверть, 3 = восьмая часть.", new AcceptableValueRange<int>(0, 3)));
+			this.DisableMsaa = config.Bind<bool>("Rendering", "DisableMsaa", true, new ConfigDescription("EN: Disable MSAA in QualitySettings and URP asset. / RU: Отключить MSAA в QualitySettings и URP-ассете."));
+			this.DisableAnisotropicFiltering = config.Bind<bool>("Rendering", "DisableAnisotropicFiltering", true, new ConfigDescription("EN: Disable anisotropic filtering. / RU: Отключить анизотропную фильтрацию."));
+			this.DisableSoftParticles = config.Bind<bool>("Rendering", "DisableSoftParticles", true, new ConfigDescription("EN: Disable soft particles. / RU: Отключить мягкие частицы."));
+			this.EnableLodControl = config.Bind<bool>("Rendering", "EnableLodControl", true, new ConfigDescription("EN: Apply LOD bias / maximum LOD level. / RU: Применять LOD bias и максимальный LOD-уровень."));
+			this.LodBias = config.Bind<float>("Rendering", "LodBias", 0.55f, new ConfigDescription("EN: LOD bias. Lower = lower-detail LODs sooner. / RU: LOD bias. Ниже = раньше включаются низкодетальные LOD.", new AcceptableValueRange<float>(0.1f, 2f)));
+			this.MaximumLodLevel = config.Bind<int>("Rendering", "MaximumLodLevel", 0, new ConfigDescription("EN: Maximum LOD level (0 = all LODs, 1+ = more aggressive). / RU: Максимальный LOD-уровень (0 = все LOD, 1+ = агрессивнее).", new AcceptableValueRange<int>(0, 2)));
+			this.DisableShadowCascades = config.Bind<bool>("Rendering", "DisableShadowCascades", true, new ConfigDescription("EN: Set shadow cascades to 0 (free once shadows are disabled). / RU: Обнулить каскады теней (бесплатно, когда тени уже отключены)."));
+			this.DisableLodCrossFade = config.Bind<bool>("Rendering", "DisableLodCrossFade", true, new ConfigDescription("EN: Disable LOD cross-fade to remove popping and save CPU. / RU: Отключить LOD cross-fade, чтобы убрать «прыжки» объектов и разгрузить CPU."));
+			this.DisableCameraHdr = config.Bind<bool>("Rendering", "DisableCameraHdr", false, new ConfigDescription("EN: Disable HDR on scene cameras. Saves fill rate, slightly changes lighting. / RU: Отключить HDR у камер сцены. Экономит fill rate, немного меняет освещение."));
+			this.EnablePostProcessingCleanup = config.Bind<bool>("Post-Processing", "EnablePostProcessingCleanup", true, new ConfigDescription("EN: Disable only heavy post-processing effects, keep color/exposure. / RU: Отключать только тяжёлые пост-эффекты, сохраняя цвет и экспозицию."));
+			this.DisabledPostEffects = config.Bind<string>("Post-Processing", "DisabledPostEffects", "Bloom,MotionBlur,ScreenSpaceAmbientOcclusion,DepthOfField,ChromaticAberration,FilmGrain,Vignette,AmbientOcclusion,Grain", new ConfigDescription("EN: Comma-separated effect type names to disable. / RU: Имена типов эффектов через запятую. URP: Bloom, MotionBlur, ScreenSpaceAmbientOcclusion, DepthOfField, ChromaticAberration, FilmGrain, Vignette. PPv2: Bloom, MotionBlur, AmbientOcclusion, DepthOfField, ChromaticAberration, Grain, Vignette."));
+			this.PatchVolumeOnEnable = config.Bind<bool>("Post-Processing", "PatchVolumeOnEnable", true, new ConfigDescription("EN: Harmony patch Volume.OnEnable/PostProcessVolume.OnEnable so new volumes are cleaned automatically. / RU: Harmony-патч OnEnable новых Volume/PostProcessVolume."));
+			this.EnableLightOptimization = config.Bind<bool>("Lighting", "EnableLightOptimization", true, new ConfigDescription("EN: Optimize lights and global shadows. / RU: Оптимизировать источники света и глобальные тени."));
+			this.DisableLightShadows = config.Bind<bool>("Lighting", "DisableLightShadows", true, new ConfigDescription("EN: Disable all real-time shadows. / RU: Отключить все реалтайм-тени."));
+			this.ShadowDistance = config.Bind<float>("Lighting", "ShadowDistance", 0f, new ConfigDescription("EN: Global shadow distance in meters when shadows are optimized (0 = fully remove). / RU: Дальность теней в метрах при оптимизации освещения (0 = полностью убрать).", new AcceptableValueRange<float>(0f, 200f)));
+			this.ForceVertexLighting = config.Bind<bool>("Lighting", "ForceVertexLighting", true, new ConfigDescription("EN: Force vertex lighting for non-flashlight lights. / RU: Вершинное освещение для всех источников, кроме фонарика."));
+			this.PreservePlayerFlashlight = config.Bind<bool>("Lighting", "PreservePlayerFlashlight", true, new ConfigDescription("EN: Keep the player flashlight on Auto/ForcePixel to avoid blocky walls. / RU: Оставлять фонарик игрока на Auto/ForcePixel, чтобы стены не стали «лесенкой»."));
+			this.FlashlightRenderMode = config.Bind<FlashlightRenderModeOption>("Lighting", "FlashlightRenderMode", FlashlightRenderModeOption.Auto, new ConfigDescription("EN: Render mode for detected player flashlight. / RU: Режим рендера для найденного фонарика игрока."));
+			this.FlashlightNameHints = config.Bind<string>("Lighting", "FlashlightNameHints", "flashlight,torch,lantern,headlamp,player", new ConfigDescription("EN: Comma-separated name fragments used to detect the player flashlight. / RU: Фрагменты имён для поиска фонарика игрока через запятую."));
+			this.EnableParticleOptimization = config.Bind<bool>("Particles", "EnableParticleOptimization", true, new ConfigDescription("EN: Limit particle counts and disable particle physics. / RU: Ограничивать количество частиц и отключать физику частиц."));
 			// The limit is applied per ParticleSystem. 0 is within range.
-			this.MaxParticles = config.Bind<int>("Particles", "MaxParticles", 25, new ConfigDescription("EN: Maximum particles per ParticleSystem. / RU: Максимум частиц на одну ParticleSystem.", new AcceptableValueRange<int>(0, 1000), Array.Empty<object>()));
-			this.DisableParticleCollisions = config.Bind<bool>("Particles", "DisableParticleCollisions", true, new ConfigDescription("EN: Disable ParticleSystem collision module. / RU: Отключить модуль коллизий частиц.", null, Array.Empty<object>()));
-			this.DisableParticleTriggers = config.Bind<bool>("Particles", "DisableParticleTriggers", true, new ConfigDescription("EN: Disable ParticleSystem trigger module. / RU: Отключить модуль триггеров частиц.", null, Array.Empty<object>()));
+			this.MaxParticles = config.Bind<int>("Particles", "MaxParticles", 25, new ConfigDescription("EN: Maximum particles per ParticleSystem. / RU: Максимум частиц на одну ParticleSystem.", new AcceptableValueRange<int>(0, 1000)));
+			this.DisableParticleCollisions = config.Bind<bool>("Particles", "DisableParticleCollisions", true, new ConfigDescription("EN: Disable ParticleSystem collision module. / RU: Отключить модуль коллизий частиц."));
+			this.DisableParticleTriggers = config.Bind<bool>("Particles", "DisableParticleTriggers", true, new ConfigDescription("EN: Disable ParticleSystem trigger module. / RU: Отключить модуль триггеров частиц."));
 		}
 	}
 
@@ -141,18 +135,18 @@ namespace REPOOptimizer
 		{
 			Plugin.Instance = this;
 			this._config = new OptimizerConfig(base.Config);
-			base.Config.SettingChanged += new EventHandler<SettingChangedEventArgs>(this.OnConfigSettingChanged);
+			base.Config.SettingChanged += this.OnConfigSettingChanged;
 			this._harmony = new Harmony("com.evnonix.repooptimizer");
 			this._graphics = new GraphicsOptimizer(base.Logger, this._config, this._harmony);
 			this._sceneObjects = base.gameObject.AddComponent<SceneObjectOptimizer>();
 			this._sceneObjects.Initialize(base.Logger, this._config);
 			this._hotkey = new HotkeyService(base.Logger, this._config.ToggleHotkey);
-			SceneManager.sceneLoaded += new UnityAction<Scene, LoadSceneMode>(this.OnSceneLoaded);
+			SceneManager.sceneLoaded += this.OnSceneLoaded;
 			// The startup mode comes from the saved config entry. The hotkey and the config share
 			// that single source.
 			this._aggressiveMode = this._config.Enabled.Value;
 			this._graphics.IsEnabled = this._aggressiveMode;
-			base.Logger.LogInfo((object)("R.E.P.O. Performance Optimizer v" + PluginVersion + " loaded. Aggressive mode: " + (this._aggressiveMode ? "ON" : "OFF") + "."));
+			base.Logger.LogInfo("R.E.P.O. Performance Optimizer v" + PluginVersion + " loaded. Aggressive mode: " + (this._aggressiveMode ? "ON" : "OFF") + ".");
 			base.StartCoroutine(this.InitialApplyRoutine());
 		}
 
@@ -165,7 +159,6 @@ namespace REPOOptimizer
 			{
 				this._hotkey.TryInitializeInputSystemFallback();
 			}
-			yield break;
 		}
 
 		private IEnumerator InitialApplyRoutine()
@@ -177,7 +170,6 @@ namespace REPOOptimizer
 			{
 				this.EnableAggressiveMode();
 			}
-			yield break;
 		}
 
 		private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
@@ -214,17 +206,16 @@ namespace REPOOptimizer
 				{
 					this._hotkey.TryInitializeInputSystemFallback();
 				}
-				base.Logger.LogInfo((object)("[Scene] '" + sceneName + "' global settings applied; scene scan started."));
+				base.Logger.LogInfo("[Scene] '" + sceneName + "' global settings applied; scene scan started.");
 				this.StartSummaryLog();
 			}
 			catch (Exception ex)
 			{
-				base.Logger.LogError((object)("[Scene] Failed to apply scene optimization: " + ex));
+				base.Logger.LogError("[Scene] Failed to apply scene optimization: " + ex);
 			}
 			// The reference is cleared after the catch block so it is reset whether or not the
 			// apply threw.
 			this._sceneApplyCoroutine = null;
-			yield break;
 		}
 
 		private void Update()
@@ -257,7 +248,6 @@ namespace REPOOptimizer
 			yield return null;
 			this._toggleQueued = false;
 			this.ToggleAggressiveMode();
-			yield break;
 		}
 
 		private void ToggleAggressiveMode()
@@ -283,11 +273,11 @@ namespace REPOOptimizer
 			if (enabled)
 			{
 				this.EnableAggressiveMode();
-				base.Logger.LogInfo((object)"[Config] Aggressive mode ON.");
+				base.Logger.LogInfo("[Config] Aggressive mode ON.");
 				return;
 			}
 			this.DisableAggressiveMode();
-			base.Logger.LogInfo((object)"[Config] Aggressive mode OFF. Original settings restored.");
+			base.Logger.LogInfo("[Config] Aggressive mode OFF. Original settings restored.");
 		}
 
 		private void OnConfigSettingChanged(object sender, SettingChangedEventArgs e)
@@ -321,11 +311,11 @@ namespace REPOOptimizer
 				{
 					this._sceneObjects.OnSceneLoaded();
 				}
-				base.Logger.LogInfo((object)"[Config] Settings changed; optimizer re-applied live.");
+				base.Logger.LogInfo("[Config] Settings changed; optimizer re-applied live.");
 			}
 			catch (Exception ex)
 			{
-				base.Logger.LogWarning((object)("[Config] Live re-apply failed: " + ex.Message));
+				base.Logger.LogWarning("[Config] Live re-apply failed: " + ex.Message);
 			}
 		}
 
@@ -344,12 +334,12 @@ namespace REPOOptimizer
 				{
 					this._reapplyCoroutine = base.StartCoroutine(this.ReapplyQualityLoop());
 				}
-				base.Logger.LogInfo((object)"[Optimizer] Aggressive mode ON; applying settings and scanning the scene...");
+				base.Logger.LogInfo("[Optimizer] Aggressive mode ON; applying settings and scanning the scene...");
 				this.StartSummaryLog();
 			}
 			catch (Exception ex)
 			{
-				base.Logger.LogError((object)("[Optimizer] Failed to enable aggressive mode: " + ex));
+				base.Logger.LogError("[Optimizer] Failed to enable aggressive mode: " + ex);
 			}
 		}
 
@@ -387,11 +377,11 @@ namespace REPOOptimizer
 				this._sceneObjects.RestoreAll();
 				this._graphics.IsEnabled = false;
 				this._graphics.Restore();
-				base.Logger.LogInfo((object)"[Optimizer] Restored QualitySettings, post-processing and scene objects.");
+				base.Logger.LogInfo("[Optimizer] Restored QualitySettings, post-processing and scene objects.");
 			}
 			catch (Exception ex)
 			{
-				base.Logger.LogError((object)("[Optimizer] Failed to restore original settings: " + ex));
+				base.Logger.LogError("[Optimizer] Failed to restore original settings: " + ex);
 			}
 		}
 
@@ -420,17 +410,16 @@ namespace REPOOptimizer
 			}
 			if (this._aggressiveMode)
 			{
-				base.Logger.LogInfo((object)("[Optimizer] Summary: URP asset=" + (this._graphics.LastUrpFound ? "found" : "none")
+				base.Logger.LogInfo("[Optimizer] Summary: URP asset=" + (this._graphics.LastUrpFound ? "found" : "none")
 					+ ", renderScale=" + (this._graphics.LastRenderScaleApplied ? this._config.RenderScale.Value.ToString("0.00") : "n/a")
 					+ ", MSAA=" + (this._graphics.LastMsaaApplied ? "off" : "n/a")
 					+ ", volumes=" + this._graphics.LastVolumesScanned.ToString()
 					+ ", post-FX disabled=" + this._graphics.LastEffectsDisabled.ToString()
 					+ ", lights=" + this._sceneObjects.TotalLightsChanged.ToString() + "/" + this._sceneObjects.TotalLightsProcessed.ToString()
 					+ ", particles=" + this._sceneObjects.TotalParticlesChanged.ToString() + "/" + this._sceneObjects.TotalParticlesProcessed.ToString()
-					+ ", cameras HDR off=" + this._sceneObjects.LastNewCameras.ToString() + "."));
+					+ ", cameras HDR off=" + this._sceneObjects.LastNewCameras.ToString() + ".");
 			}
 			this._summaryCoroutine = null;
-			yield break;
 		}
 
 		private IEnumerator ReapplyQualityLoop()
@@ -452,14 +441,13 @@ namespace REPOOptimizer
 					}
 					catch (Exception ex)
 					{
-						base.Logger.LogWarning((object)("[Optimizer] QualitySettings reapply failed: " + ex.Message));
+						base.Logger.LogWarning("[Optimizer] QualitySettings reapply failed: " + ex.Message);
 					}
 				}
 			}
 			// The loop ends on its own once the mode is off. Clearing the field lets the next
 			// enable start a fresh loop, since the loop is only started when the field is null.
 			this._reapplyCoroutine = null;
-			yield break;
 		}
 
 		private void OnDestroy()
@@ -468,8 +456,8 @@ namespace REPOOptimizer
 			{
 				// Handlers are detached first so that restoring below cannot trigger a scene or
 				// config callback that re-applies settings.
-				base.Config.SettingChanged -= new EventHandler<SettingChangedEventArgs>(this.OnConfigSettingChanged);
-				SceneManager.sceneLoaded -= new UnityAction<Scene, LoadSceneMode>(this.OnSceneLoaded);
+				base.Config.SettingChanged -= this.OnConfigSettingChanged;
+				SceneManager.sceneLoaded -= this.OnSceneLoaded;
 				if (this._sceneApplyCoroutine != null)
 				{
 					base.StopCoroutine(this._sceneApplyCoroutine);
@@ -502,7 +490,7 @@ namespace REPOOptimizer
 			}
 			catch (Exception ex)
 			{
-				base.Logger.LogError((object)("[Optimizer] Cleanup failed: " + ex));
+				base.Logger.LogError("[Optimizer] Cleanup failed: " + ex);
 			}
 			// Instance is cleared even if cleanup threw.
 			Plugin.Instance = null;
