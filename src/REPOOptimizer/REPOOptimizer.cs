@@ -120,7 +120,7 @@ namespace REPOOptimizer
 		}
 	}
 
-	[BepInPlugin("com.evnonix.repooptimizer", "R.E.P.O. Performance Optimizer", "1.2.0")]
+	[BepInPlugin(PluginGuid, PluginName, PluginVersion)]
 	[BepInProcess("REPO.exe")]
 	[BepInDependency("nickklmao.repoconfig", BepInDependency.DependencyFlags.SoftDependency)]
 	public sealed class Plugin : BaseUnityPlugin
@@ -136,7 +136,7 @@ namespace REPOOptimizer
 			Plugin.Instance = this;
 			this._config = new OptimizerConfig(base.Config);
 			base.Config.SettingChanged += this.OnConfigSettingChanged;
-			this._harmony = new Harmony("com.evnonix.repooptimizer");
+			this._harmony = new Harmony(PluginGuid);
 			this._graphics = new GraphicsOptimizer(base.Logger, this._config, this._harmony);
 			this._sceneObjects = base.gameObject.AddComponent<SceneObjectOptimizer>();
 			this._sceneObjects.Initialize(base.Logger, this._config);
@@ -146,7 +146,7 @@ namespace REPOOptimizer
 			// that single source.
 			this._aggressiveMode = this._config.Enabled.Value;
 			this._graphics.IsEnabled = this._aggressiveMode;
-			base.Logger.LogInfo("R.E.P.O. Performance Optimizer v" + PluginVersion + " loaded. Aggressive mode: " + (this._aggressiveMode ? "ON" : "OFF") + ".");
+			base.Logger.LogInfo(PluginName + " v" + PluginVersion + " loaded. Aggressive mode: " + (this._aggressiveMode ? "ON" : "OFF") + ".");
 			base.StartCoroutine(this.InitialApplyRoutine());
 		}
 
