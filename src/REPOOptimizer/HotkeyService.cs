@@ -68,8 +68,7 @@ internal sealed class HotkeyService
         {
             try
             {
-                var hotkey = _shortcut.Value;
-                return hotkey.IsPressed();
+                return _shortcut.Value.IsPressed();
             }
             catch (Exception ex)
             {
