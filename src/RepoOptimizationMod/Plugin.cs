@@ -22,7 +22,7 @@ namespace RepoOptimizationMod
         
         // --- ИНДЕКСЫ ТЕКУЩИХ ОБЪЕКТОВ ДЛЯ ОБРАБОТКИ ПО ЧАСТЯМ ---
         private int _lightIndex = 0;
-        private int _partIndex = 0;
+        private int _particleIndex = 0;
         
         // --- ТАЙМЕРЫ ---
         private float _cacheTimer = 0f;
@@ -56,7 +56,7 @@ namespace RepoOptimizationMod
             _allParticles.Clear();
             _stoppedParticles.RemoveWhere(ps => ps == null);
             _lightIndex = 0;
-            _partIndex = 0;
+            _particleIndex = 0;
             _cacheTimer = 0f;
             _isCached = false;
         }
@@ -167,21 +167,21 @@ namespace RepoOptimizationMod
             int processed = 0;
             if (_allParticles.Count == 0) return;
 
-            while (processed < 50 && _partIndex < _allParticles.Count)
+            while (processed < 50 && _particleIndex < _allParticles.Count)
             {
                 // Получаем частицу
-                ParticleSystem ps = _allParticles[_partIndex];
-                _partIndex++;
+                ParticleSystem ps = _allParticles[_particleIndex];
+                _particleIndex++;
                 processed++;
 
                 if (ps == null) continue;
 
-                float dist = (ps.transform.position - playerPos).sqrMagnitude;
+                float sqrDistance = (ps.transform.position - playerPos).sqrMagnitude;
                 
                 // --- ЛОГИКА ЧАСТИЦ (ИЗ ОРИГИНАЛА) ---
                 
                 // Выключаем дальние частицы (дальше 40 м)
-                if (dist > 40f * 40f)
+                if (sqrDistance > 40f * 40f)
                 {
                     var emission = ps.emission;
                     if (emission.enabled)
@@ -200,7 +200,7 @@ namespace RepoOptimizationMod
             }
             
             // Сбрасываем индекс, если обработали весь список
-            if (_partIndex >= _allParticles.Count) _partIndex = 0;
+            if (_particleIndex >= _allParticles.Count) _particleIndex = 0;
         }
 
         void OnDestroy()
